@@ -38,7 +38,7 @@ namespace Obrevik.DataServer
                     // Every source gets a retry counter, including disabled ones, so TryLoadIndex
                     // can always read it by key.
                     _retryAttemptsByIndexes.TryAdd(index.Key, 0);
-                    if (index.Value.Status == Status.ENABLED)
+                    if (index.Value.Status == Status.enabled)
                     {
                         await Task.Run(() =>
                         {

@@ -291,6 +291,8 @@ namespace Obrevik.DataServer
             logApiErrorsLogs.LoggerNamePattern = "*";
             logApiErrorsLogs.Targets.Add(logconsole);
             logApiErrorsLogs.Targets.Add(asyncTargetWrapper);
+            // The recent log lines that the admin API shows are collected before the final rules.
+            loggingConfiguration.LoggingRules.Add(new LoggingRule("Obrevik.DataServer.*", LogLevel.Info, Obrevik.DataServer.Utils.RecentLogManager.Target));
             loggingConfiguration.LoggingRules.Add(logStartRuleLogs);
             loggingConfiguration.LoggingRules.Add(logRuleLogs);
             loggingConfiguration.LoggingRules.Add(logApiErrorsLogs);

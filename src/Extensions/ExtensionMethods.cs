@@ -1,5 +1,8 @@
 using Obrevik.DataServer.Models;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Formatters;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 using Microsoft.Extensions.DependencyInjection;
 using System;
 
@@ -17,14 +20,17 @@ namespace Obrevik.DataServer.Extensions
         }
 
         /// <summary>
-        /// Sets up JsonOptions under a named options instance rather than the default one, so only
-        /// code that asks for settingsName sees it.
+        /// Sets up JsonOptions under a named options instance rather than the default one, and an
+        /// input formatter that reads with it the bodies of endpoints marked with that settingsName.
         /// </summary>
         public static IMvcBuilder AddJsonOptions(this IMvcBuilder builder, string settingsName, Action<JsonOptions> configure)
         {
             ArgumentNullException.ThrowIfNull(builder, nameof(builder));
             ArgumentNullException.ThrowIfNull(configure, nameof(configure));
             builder.Services.Configure(settingsName, configure);
+            builder.Services.AddOptions<MvcOptions>().Configure<IOptionsMonitor<JsonOptions>, ILoggerFactory>((mvcOptions, jsonOptions, loggerFactory) =>
+                mvcOptions.InputFormatters.Insert(0, new JsonSettingsInputFormatter(settingsName, jsonOptions.Get(settingsName),
+                    loggerFactory.CreateLogger<SystemTextJsonInputFormatter>())));
             return builder;
         }
     }

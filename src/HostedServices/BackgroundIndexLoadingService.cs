@@ -1,6 +1,5 @@
 using Obrevik.DataServer.Admin;
 using Obrevik.DataServer.UserStorage;
-using Obrevik.DataServer.WindowsServices;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using System;

@@ -1,6 +1,5 @@
 using Obrevik.DataServer.Core.Logger;
 using Obrevik.DataServer.UserStorage;
-using Obrevik.DataServer.WindowsServices;
 using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Primitives;

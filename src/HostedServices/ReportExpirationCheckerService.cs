@@ -1,6 +1,5 @@
 using Obrevik.DataServer.Core.Logger;
 using Obrevik.DataServer.Options;
-using Obrevik.DataServer.WindowsServices;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
 using System;

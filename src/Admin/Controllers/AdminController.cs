@@ -32,7 +32,7 @@ namespace Obrevik.DataServer.Admin.Controllers
 
             // Leftover config from an earlier config replacement is removed on each admin page
             // request.
-            string oldConfigPath = Path.Combine(_pathManager.GetRootDirectoryPath(), "obrevik-config.old");
+            string oldConfigPath = Path.Combine(_pathManager.ProgramDataPath, "obrevik-config.old");
 
             if (System.IO.File.Exists(oldConfigPath))
             {

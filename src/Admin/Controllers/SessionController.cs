@@ -9,7 +9,6 @@ using Obrevik.DataServer.Core.DataStorage;
 using Obrevik.DataServer.Core.Logger;
 using Obrevik.DataServer.Attributes;
 using Microsoft.Extensions.Primitives;
-using Obrevik.DataServer.Queue;
 
 namespace Obrevik.DataServer.Admin.Controllers
 {

@@ -1,0 +1,9 @@
+namespace Obrevik.DataServer.Admin
+{
+    public interface IBackgroundTaskQueue
+    {
+        void QueueBackgroundWorkItem(Func<CancellationToken, IServiceProvider, Task> workItem);
+
+        Task<Func<CancellationToken, IServiceProvider, Task>> DequeueAsync(CancellationToken cancellationToken);
+    }
+}

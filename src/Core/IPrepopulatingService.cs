@@ -1,0 +1,7 @@
+namespace Obrevik.DataServer.Core
+{
+    public interface IPrepopulatingService
+    {
+        Task Prepopulate();
+    }
+}

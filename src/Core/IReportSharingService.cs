@@ -1,0 +1,10 @@
+using System.Text.Json;
+
+namespace Obrevik.DataServer.Core
+{
+    public interface IReportSharingService
+    {
+        string Save(JsonElement report);
+        JsonElement? Load(string hash);
+    }
+}

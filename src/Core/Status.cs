@@ -1,0 +1,8 @@
+namespace Obrevik.DataServer.Core
+{
+    public enum Status
+    {
+        enabled,
+        disabled
+    }
+}

@@ -1,0 +1,10 @@
+using Obrevik.DataServer.Options;
+
+namespace Obrevik.DataServer
+{
+    public interface IConfigSerializationService
+    {
+        Task SerializeConfig(OptionsConfig options);
+        Task SerializeTempConfig(OptionsConfig options);
+    }
+}

@@ -1,0 +1,8 @@
+namespace Obrevik.DataServer
+{
+    public enum RunMode
+    {
+        exe,
+        service
+    }
+}

@@ -1,0 +1,7 @@
+namespace Obrevik.DataServer.UserStorage
+{
+    public interface IPasswordHashingService
+    {
+        byte[] HashPassword(byte[] password, byte[] salt);
+    }
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace Obrevik.DataServer.UserStorage
+{
+    public interface ISerializationService
+    {
+        string ProgramDataPath { get; }
+        List<User> ReadUsers();
+        void WriteUsers(IEnumerable<User> users);
+    }
+}

@@ -1,0 +1,9 @@
+namespace Obrevik.DataServer.UserStorage
+{
+    public class UserSetupException : Exception
+    {
+        public UserSetupException(string message) : base(message)
+        {
+        }
+    }
+}
