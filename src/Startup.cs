@@ -64,8 +64,8 @@ namespace Obrevik.DataServer
                           .AllowAnyHeader()
                           .AllowAnyMethod();
                       // With no AllowOrigin key the policy falls back to "*". That wildcard cannot
-                      // be combined with AllowCredentials below, so turning on authorization means
-                      // setting explicit origins.
+                      // be combined with AllowCredentials, so credentials are allowed only for
+                      // explicit origins.
                       if (Configuration.GetSection("Security:CORS:AllowOrigin").Exists())
                       {
                           string configValue = Configuration.GetSection("Security:CORS:AllowOrigin").Get<String>();
@@ -79,7 +79,8 @@ namespace Obrevik.DataServer
 
                       // Credentials are allowed only when authorization is enabled, which keeps
                       // cookies off cross-origin requests otherwise.
-                      if (Configuration.GetSection("Security:Authorization:Enabled").Get<bool>())
+                      if (Configuration.GetSection("Security:Authorization:Enabled").Get<bool>()
+                          && Configuration.GetSection("Security:CORS:AllowOrigin").Exists())
                       {
                           builder.AllowCredentials();
                       }

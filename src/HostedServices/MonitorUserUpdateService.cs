@@ -20,6 +20,7 @@ namespace Obrevik.DataServer.HostedServices
         private readonly IUserStorage _userStorage;
         private readonly IObrevikLogger<MonitorUserUpdateService> _logger;
         private CancellationToken _cancellationToken;
+        private PhysicalFileProvider _fileProvider;
 
         public MonitorUserUpdateService(IObrevikLogger<MonitorUserUpdateService> logger, IHostApplicationLifetime applicationLifetime,
             ISerializationService serializationService, IUserStorage userStorage)
@@ -44,9 +45,11 @@ namespace Obrevik.DataServer.HostedServices
             while (!_cancellationToken.IsCancellationRequested)
             {
                 // Change tokens fire only once, so a new provider and token are made every time
-                // round.
-                var fileProvider = new PhysicalFileProvider(_serializationService.ProgramDataPath);
-                IChangeToken changeToken = fileProvider.Watch(_fileFilter);
+                // round. The provider is kept in a field: its file watcher is held only weakly,
+                // and a collected watcher raises no change.
+                _fileProvider?.Dispose();
+                _fileProvider = new PhysicalFileProvider(_serializationService.ProgramDataPath);
+                IChangeToken changeToken = _fileProvider.Watch(_fileFilter);
 
                 var tcs = new TaskCompletionSource<object>();
                 // The callback finishes the task, letting the loop wait for the change without
