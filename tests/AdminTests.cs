@@ -118,7 +118,7 @@ public class AdminTests
     [Fact]
     public async Task Indexes_CreateUpdateDisableMapAndDelete_LandInTheConfig()
     {
-        using var server = new ServerProcess(new { DataSources = Array.Empty<object>() }).Start();
+        using var server = new ServerProcess(new { DataSources = Array.Empty<object>(), DataStorageOptions = new { DataRefreshTime = 5 } }).Start();
         string json = server.WriteFile("sales.json", """[{"Country":"Canada","Price":120},{"Country":"France","Price":80}]""");
         string csv = server.WriteFile("sales.csv", "Country;Price\nCanada;1,5\n");
         var fields = async (string index) => await Send(server, HttpMethod.Post, "/fields", $$"""{"type":"fields","index":"{{index}}"}""");
@@ -132,7 +132,9 @@ public class AdminTests
         await Ok(server, HttpMethod.Post, "/admin/indexes/create/csv", JsonSerializer.Serialize(new { indexName = "local", path = csv, delimiter = ";", decimalSeparator = "," }));
         Assert.Contains("\"Price\",\"type\":\"number\"", (await fields("local")).body);
         Assert.Equal(new[] { "local", "sales" }, JsonDocument.Parse(await Ok(server, HttpMethod.Get, "/admin/indexes")).RootElement.EnumerateObject().Select(p => p.Name).OrderBy(n => n));
-        Assert.Equal(json, JsonDocument.Parse(await Ok(server, HttpMethod.Get, "/admin/indexes/sales")).RootElement.GetProperty("path").GetString());
+        var sales = JsonDocument.Parse(await Ok(server, HttpMethod.Get, "/admin/indexes/sales")).RootElement;
+        Assert.Equal(json, sales.GetProperty("path").GetString());
+        Assert.Equal(5, sales.GetProperty("refreshTime").GetInt32());
 
         await Ok(server, HttpMethod.Put, "/admin/indexes/update/csv/local", JsonSerializer.Serialize(new { indexName = "renamed", path = csv, delimiter = ";", decimalSeparator = "," }));
         Assert.Equal(HttpStatusCode.BadRequest, (await fields("local")).status);

@@ -137,6 +137,14 @@ public class DataApiTests : IClassFixture<DataServerFixture>
         Assert.Equal(HttpStatusCode.BadRequest, sum.StatusCode);
     }
 
+    [Fact]
+    public async Task FailedLoadAtStart_SetsTheIndexError()
+    {
+        var bad = JsonDocument.Parse(await _server.Http.GetStringAsync("/admin/indexes/bad")).RootElement;
+        Assert.Contains("wrong format", bad.GetProperty("errorMessage").GetString());
+        Assert.StartsWith("https://", bad.GetProperty("errorMessageLink").GetString());
+    }
+
     [Theory]
     [InlineData("""{"type":"fields","index":"bad"}""", HttpStatusCode.InternalServerError, "wrong format")]
     [InlineData("""{"type":"fields","index":"missing"}""", HttpStatusCode.BadRequest, "missing")]
@@ -154,14 +162,13 @@ public class DataApiTests : IClassFixture<DataServerFixture>
 
 public class DatabaseIndexTests
 {
-    static string Setting(string name) =>
-        Environment.GetEnvironmentVariable(name) ?? throw new InvalidOperationException($"{name} is not set: run the tests with tests/run.sh");
-
-    [Fact]
-    public async Task MariaDbIndex_AnswersFieldsMembersAndSelect()
+    [Theory]
+    [InlineData("mysql", "OBREVIK_TEST_MYSQL")]
+    [InlineData("postgresql", "OBREVIK_TEST_POSTGRES")]
+    public async Task DatabaseIndex_AnswersFieldsMembersAndSelect(string databaseType, string setting)
     {
-        string connection = Setting("OBREVIK_TEST_MYSQL");
-        await using (var db = new MySqlConnection(connection))
+        string connection = Environment.GetEnvironmentVariable(setting) ?? throw new InvalidOperationException($"{setting} is not set: run the tests with tests/run.sh");
+        await using (System.Data.Common.DbConnection db = databaseType == "mysql" ? new MySqlConnection(connection) : new NpgsqlConnection(connection))
         {
             await db.OpenAsync();
             var command = db.CreateCommand();
@@ -172,29 +179,6 @@ public class DatabaseIndexTests
                 """;
             await command.ExecuteNonQueryAsync();
         }
-        await AssertDatabaseIndex("mysql", connection);
-    }
-
-    [Fact]
-    public async Task PostgreSqlIndex_AnswersFieldsMembersAndSelect()
-    {
-        string connection = Setting("OBREVIK_TEST_POSTGRES");
-        await using (var db = new NpgsqlConnection(connection))
-        {
-            await db.OpenAsync();
-            var command = db.CreateCommand();
-            command.CommandText = """
-                DROP TABLE IF EXISTS stock;
-                CREATE TABLE stock (item VARCHAR(20), qty INT, price NUMERIC(6,2), arrived DATE);
-                INSERT INTO stock VALUES ('bolt', 10, 0.25, '2024-01-05'), ('nut', 5, 0.1, '2024-02-05'), ('bolt', 2, 0.25, NULL);
-                """;
-            await command.ExecuteNonQueryAsync();
-        }
-        await AssertDatabaseIndex("postgresql", connection);
-    }
-
-    static async Task AssertDatabaseIndex(string databaseType, string connection)
-    {
         using var server = new ServerProcess(new
         {
             DataSources = new[] { new { Type = "database", DatabaseType = databaseType, ConnectionString = connection,

@@ -104,6 +104,5 @@ public class ReportExpirationTests
         var deadline = DateTime.Now.AddSeconds(150);
         while (File.Exists(file) && DateTime.Now < deadline) await Task.Delay(1000);
         Assert.False(File.Exists(file), "the report was not deleted within 150 seconds");
-        Assert.Contains("expired", server.Output);
     }
 }

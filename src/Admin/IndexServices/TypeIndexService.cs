@@ -28,19 +28,18 @@ namespace Obrevik.DataServer.Admin.IndexServices
 
         public ErrorModel Create(IndexOptionModel model)
         {
-            ErrorModel error = CheckSource(model);
-            if (error != null)
-            {
-                return error;
-            }
-            var index = ToDefinition(model);
-            index.RefreshTime = model.RefreshTime > 0 ? model.RefreshTime : null;
-            _options.CurrentValue.Indexes[model.IndexName] = index;
-            _dataStorage.Remove(model.IndexName);
-            return null;
+            return Put(model, null);
         }
 
+        /// <summary>
+        /// Moves the index to the model's name, keeping its Status and Mapping.
+        /// </summary>
         public ErrorModel Update(string indexName, IndexOptionModel model)
+        {
+            return Put(model, indexName);
+        }
+
+        private ErrorModel Put(IndexOptionModel model, string previousName)
         {
             ErrorModel error = CheckSource(model);
             if (error != null)
@@ -50,12 +49,12 @@ namespace Obrevik.DataServer.Admin.IndexServices
             var index = ToDefinition(model);
             index.RefreshTime = model.RefreshTime > 0 ? model.RefreshTime : null;
             var indexes = _options.CurrentValue.Indexes;
-            if (indexes.Remove(indexName, out IndexDefinition previous))
+            if (previousName != null && indexes.Remove(previousName, out IndexDefinition previous))
             {
                 index.Status = previous.Status;
                 index.Mapping = previous.Mapping;
+                _dataStorage.Remove(previousName);
             }
-            _dataStorage.Remove(indexName);
             indexes[model.IndexName] = index;
             _dataStorage.Remove(model.IndexName);
             return null;
