@@ -20,7 +20,7 @@ public sealed class DataServerFixture : IDisposable
              {"Country":"Spain","Category":"Cars","Price":40},
              {"Country":"Spain","Category":"Bikes","Price":null}]
             """);
-        string orders = Server.WriteFile("orders.csv", "Name;Amount;Note\n\"Ann;B\";1.234,5;\"say \"\"hi\"\"\"\nCid;2,5;\nCid;3;x\n");
+        string orders = Server.WriteFile("orders.csv", "Name;Amount;Note;Code\n\"Ann;B\";1.234,5;\"say \"\"hi\"\"\";007\nCid;2,5;;1.234,5\nCid;3;x;007\n");
         string bad = Server.WriteFile("bad.json", "{\"not\":\"an array\"}");
         Server.WriteConfig(new
         {
@@ -31,7 +31,7 @@ public sealed class DataServerFixture : IDisposable
                     ["typed"] = new { Path = sales, Mapping = new { Price = new { Type = "string" } } },
                     ["bad"] = new { Path = bad } } },
                 new { Type = "csv", Indexes = new Dictionary<string, object> {
-                    ["orders"] = new { Path = orders, Delimiter = ";", DecimalSeparator = ",", ThousandsSeparator = "." } } }
+                    ["orders"] = new { Path = orders, Delimiter = ";", DecimalSeparator = ",", ThousandsSeparator = ".", Mapping = new { Code = new { Type = "string" } } } } }
             }
         });
         Server.Start();
@@ -82,7 +82,9 @@ public class DataApiTests : IClassFixture<DataServerFixture>
     [Fact]
     public async Task CsvIndex_ReadsDelimiterQuotesAndSeparators()
     {
-        Assert.Equal("Name:string,Amount:number,Note:string", Fields(await _server.PostForJson("/fields", """{"type":"fields","index":"orders"}""")));
+        Assert.Equal("Name:string,Amount:number,Note:string,Code:string", Fields(await _server.PostForJson("/fields", """{"type":"fields","index":"orders"}""")));
+        // A field that the Mapping makes a string keeps the file's text.
+        Assert.Equal("007,1.234,5", Members(await _server.PostForJson("/members", """{"type":"members","index":"orders","field":{"uniqueName":"Code"}}""")));
         Assert.Equal("Ann;B,Cid", Members(await _server.PostForJson("/members", """{"type":"members","index":"orders","field":{"uniqueName":"Name"}}""")));
         Assert.Equal("say \"hi\",x", Members(await _server.PostForJson("/members", """{"type":"members","index":"orders","field":{"uniqueName":"Note"}}""")));
 

@@ -72,7 +72,7 @@ namespace Obrevik.DataServer.Core.DataStorages
                 case "json":
                     return JsonSource.Read(index.Path);
                 case "csv":
-                    return CsvSource.Read(index.Path, index.Delimiter, index.DecimalSeparator, index.ThousandsSeparator);
+                    return CsvSource.Read(index.Path, index.Delimiter, index.DecimalSeparator, index.ThousandsSeparator, index.Mapping);
                 case "database":
                     return await DatabaseSource.ReadAsync(index.DatabaseType, index.ConnectionString, index.Query, _storageOptions.CurrentValue.CommandTimeout);
                 default:

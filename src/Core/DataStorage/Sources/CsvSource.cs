@@ -1,16 +1,19 @@
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Text;
+using Obrevik.DataServer.Core.Options;
 
 namespace Obrevik.DataServer.Core.DataStorage.Sources
 {
     /// <summary>
     /// Reads a CSV file whose first line names the fields. A value in double quotes may hold the
-    /// delimiter and line breaks; "" inside it is a quote.
+    /// delimiter and line breaks; "" inside it is a quote. A field that the Mapping makes a string
+    /// keeps its text as written.
     /// </summary>
     public static class CsvSource
     {
-        public static SourceTable Read(string path, char? delimiter, char? decimalSeparator, char? thousandsSeparator)
+        public static SourceTable Read(string path, char? delimiter, char? decimalSeparator, char? thousandsSeparator, Dictionary<string, MappingObject> mapping)
         {
             var records = Parse(SourceTable.ReadFile(path), delimiter ?? ',');
             var table = new SourceTable();
@@ -19,12 +22,13 @@ namespace Obrevik.DataServer.Core.DataStorage.Sources
                 return table;
             }
             table.Fields.AddRange(records[0]);
+            var keepText = table.Fields.Select(field => mapping != null && mapping.TryGetValue(field, out var mapped) && mapped?.Type == ColumnType.String).ToArray();
             for (int i = 1; i < records.Count; i++)
             {
                 var row = new object[table.Fields.Count];
                 for (int j = 0; j < row.Length && j < records[i].Count; j++)
                 {
-                    row[j] = ToValue(records[i][j], decimalSeparator ?? '.', thousandsSeparator);
+                    row[j] = keepText[j] && records[i][j] != "" ? records[i][j] : ToValue(records[i][j], decimalSeparator ?? '.', thousandsSeparator);
                 }
                 table.Rows.Add(row);
             }
