@@ -6,8 +6,10 @@ namespace Obrevik.DataServer.Tests;
 
 public class ReportTests
 {
-    static string Sign(string report) =>
-        Convert.ToBase64String(HMACSHA1.HashData(Encoding.UTF8.GetBytes("YOUR_API_SECRET"), Encoding.UTF8.GetBytes(report)));
+    public const string Secret = "test-secret";
+
+    public static string Sign(string report, string secret = Secret) =>
+        Convert.ToBase64String(HMACSHA1.HashData(Encoding.UTF8.GetBytes(secret), Encoding.UTF8.GetBytes(report)));
 
     static async Task<HttpResponseMessage> Save(ServerProcess server, string report, string signature)
     {
@@ -27,7 +29,7 @@ public class ReportTests
     [Fact]
     public async Task SaveAndLoad_RoundTripSignedReports()
     {
-        using var server = StartWith(new ServerProcess(), new { EndpointEnabled = true });
+        using var server = StartWith(new ServerProcess(), new { EndpointEnabled = true, ApiSecret = Secret });
         string report = """{"dataSource":{"index":"sales"},"slice":{"rows":[{"uniqueName":"Country"}]},"title":"<Q1> é"}""";
 
         var saved = await Save(server, report, Sign(report));
@@ -41,6 +43,7 @@ public class ReportTests
 
         Assert.Equal(HttpStatusCode.BadRequest, (await Save(server, report, null)).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await Save(server, report, Sign("{}"))).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Save(server, report, Sign(report, "YOUR_API_SECRET"))).StatusCode);
         var unknown = await server.PostJson("/load", "\"0123\"");
         Assert.Equal(HttpStatusCode.BadRequest, unknown.StatusCode);
         Assert.Contains("Report was not found", await unknown.Content.ReadAsStringAsync());
@@ -49,9 +52,17 @@ public class ReportTests
     [Fact]
     public async Task EndpointSwitchedOff_AnswersNotFound()
     {
-        using var server = StartWith(new ServerProcess(), new { EndpointEnabled = false });
+        using var server = StartWith(new ServerProcess(), new { EndpointEnabled = false, ApiSecret = Secret });
         Assert.Equal(HttpStatusCode.NotFound, (await Save(server, "{}", Sign("{}"))).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await server.PostJson("/load", "\"abc\"")).StatusCode);
+    }
+
+    [Fact]
+    public async Task NoApiSecret_RefusesEverySave()
+    {
+        using var server = StartWith(new ServerProcess(), new { EndpointEnabled = true });
+        Assert.Equal(HttpStatusCode.BadRequest, (await Save(server, "{}", Sign("{}", ""))).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Save(server, "{}", Sign("{}", "YOUR_API_SECRET"))).StatusCode);
     }
 
     [Fact]
@@ -59,7 +70,7 @@ public class ReportTests
     {
         using var server = new ServerProcess();
         string folder = Directory.CreateDirectory(Path.Combine(server.Root, "shared")).FullName;
-        StartWith(server, new { EndpointEnabled = true, PathToFolder = folder, MaxSizeOfFolder = 1, AutoDeletingEnabled = true });
+        StartWith(server, new { EndpointEnabled = true, ApiSecret = Secret, PathToFolder = folder, MaxSizeOfFolder = 1, AutoDeletingEnabled = true });
 
         var ids = new List<string>();
         foreach (char fill in "abc")
@@ -77,7 +88,7 @@ public class ReportTests
     {
         using var server = new ServerProcess();
         string folder = Directory.CreateDirectory(Path.Combine(server.Root, "shared")).FullName;
-        StartWith(server, new { EndpointEnabled = true, PathToFolder = folder, MaxSizeOfFolder = 1 });
+        StartWith(server, new { EndpointEnabled = true, ApiSecret = Secret, PathToFolder = folder, MaxSizeOfFolder = 1 });
 
         Assert.Equal(HttpStatusCode.OK, (await Save(server, BigReport('a'), Sign(BigReport('a')))).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await Save(server, BigReport('b'), Sign(BigReport('b')))).StatusCode);
@@ -93,10 +104,10 @@ public class ReportExpirationTests
     [Fact]
     public async Task ExpiredReport_IsDeletedByTheNextCheck()
     {
-        using var server = new ServerProcess(new { ReportSharingOptions = new { EndpointEnabled = true, ReportExpirationTime = 1 } }).Start();
+        using var server = new ServerProcess(new { ReportSharingOptions = new { EndpointEnabled = true, ApiSecret = ReportTests.Secret, ReportExpirationTime = 1 } }).Start();
         string report = "{\"expires\":true}";
         var request = new HttpRequestMessage(HttpMethod.Post, "/save") { Content = new StringContent(report, Encoding.UTF8, "application/json") };
-        request.Headers.Add("x-obrevik", Convert.ToBase64String(HMACSHA1.HashData(Encoding.UTF8.GetBytes("YOUR_API_SECRET"), Encoding.UTF8.GetBytes(report))));
+        request.Headers.Add("x-obrevik", ReportTests.Sign(report));
         string id = (await (await server.Http.SendAsync(request)).Content.ReadAsStringAsync()).Trim('"');
         string file = Path.Combine(server.ProgramData, "reports", id + ".json");
         Assert.True(File.Exists(file));

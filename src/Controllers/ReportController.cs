@@ -7,7 +7,9 @@ using Obrevik.DataServer.Attributes;
 using Obrevik.DataServer.Core;
 using Obrevik.DataServer.Core.Exceptions;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Primitives;
+using Obrevik.DataServer.Options;
 using System.Security.Cryptography;
 
 namespace Obrevik.DataServer.Controllers;
@@ -22,28 +24,30 @@ namespace Obrevik.DataServer.Controllers;
 public class ReportController : ControllerBase
 { 
     private readonly IReportSharingService _reportSharingService;
-    private string api_secret = "YOUR_API_SECRET";
+    private string api_secret;
 
-    public ReportController(IReportSharingService reportSharingService)
+    public ReportController(IReportSharingService reportSharingService, IOptionsMonitor<OptionsConfig> options)
     {
         _reportSharingService = reportSharingService;
+        api_secret = options.CurrentValue.ReportSharingOptions?.ApiSecret;
     }
 
     [Route("/save")]
     [HttpPost]
     public IActionResult SaveReport([FromBody] JsonElement report)
     {        
-        // A missing header leaves signature empty, which the count check below turns into 400.
+        // A missing header leaves signature empty, which the count check below turns into 400, as
+        // does a server with no ApiSecret set.
         HttpContext.Request.Headers.TryGetValue("x-obrevik", out StringValues signature);
 
-        if (signature.Count == 0)
+        if (signature.Count == 0 || String.IsNullOrEmpty(api_secret))
         {
             HttpContext.Response.StatusCode = 400;
             return new BadRequestResult();
         }
 
-        // The signature is a Base64 HMAC-SHA1 of the report's JSON, keyed with api_secret as
-        // UTF-8.
+        // The signature is a Base64 HMAC-SHA1 of the report's JSON, keyed with
+        // ReportSharingOptions.ApiSecret as UTF-8.
         using (HMACSHA1 hmac = new HMACSHA1(Encoding.UTF8.GetBytes(api_secret)))
         {
             // Relaxed escaping keeps characters such as '<' and non-ASCII text unescaped, so the

@@ -15,6 +15,10 @@ namespace Obrevik.DataServer.Options
         public int ReportExpirationTime { get; set; }
         public int MaxSizeOfFolder { get; set; }
         public bool AutoDeletingEnabled { get; set; }
+        /// <summary>
+        /// The key of the HMAC that signs a saved report; with none set, /save refuses every report.
+        /// </summary>
+        public string ApiSecret { get; set; }
 
         public ReportSharingOptions()
         {
