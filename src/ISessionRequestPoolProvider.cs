@@ -1,11 +1,11 @@
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using Obrevik.DataServer.Models;
 
 namespace Obrevik.DataServer
 {
     public interface ISessionRequestPoolProvider
     {
-        Queue<SessionRequestModel> SessionPool { get; }
+        ConcurrentQueue<SessionRequestModel> SessionPool { get; }
         void AddRequest(SessionRequestModel sessionObject);
         void FreePool();
     }

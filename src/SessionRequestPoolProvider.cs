@@ -1,11 +1,11 @@
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using Obrevik.DataServer.Models;
 
 namespace Obrevik.DataServer
 {
     public class SessionRequestPoolProvider: ISessionRequestPoolProvider
     {
-        public Queue<SessionRequestModel> SessionPool { get; private set; } = new();
+        public ConcurrentQueue<SessionRequestModel> SessionPool { get; private set; } = new();
 
         /// <summary>
         /// Keeps only the 100 newest requests. Once the pool is full, each new request pushes out
@@ -15,7 +15,7 @@ namespace Obrevik.DataServer
         {
             SessionPool.Enqueue(sessionObject);
             if (SessionPool.Count > 100) {
-                SessionPool.Dequeue();
+                SessionPool.TryDequeue(out _);
             }
         }
 

@@ -58,6 +58,12 @@ public class AdminTests
         Assert.Equal("/handshake", entry.GetProperty("type").GetString());
         Assert.True(entry.GetProperty("timestamp").GetDouble() > 1.7e12);
         Assert.True(entry.TryGetProperty("duration", out _));
+
+        // Requests at the same time each land, and the pool keeps the 100 newest.
+        await Task.WhenAll(Enumerable.Range(0, 400).Select(_ => server.PostJson("/handshake", "{}")));
+        pool = JsonDocument.Parse(await Ok(server, HttpMethod.Get, "/admin/session")).RootElement;
+        Assert.Equal(100, pool.GetArrayLength());
+        Assert.All(pool.EnumerateArray(), e => Assert.Equal(JsonValueKind.Object, e.ValueKind));
     }
 
     [Fact]
@@ -111,7 +117,11 @@ public class AdminTests
         string other = server.WriteFile("other.json", """{"name":"not a config"}""");
         Assert.Equal(HttpStatusCode.BadRequest, (await Send(server, HttpMethod.Post, "/admin/settings/import", JsonSerializer.Serialize(new { path = other }))).status);
         string config = server.WriteFile("import.json", """{"Port":9777,"DataSources":[]}""");
-        await Ok(server, HttpMethod.Post, "/admin/settings/import", JsonSerializer.Serialize(new { path = config }));
+        // A file that another program holds open still imports.
+        using (File.Open(config, FileMode.Open, FileAccess.Read, FileShare.Read))
+        {
+            await Ok(server, HttpMethod.Post, "/admin/settings/import", JsonSerializer.Serialize(new { path = config }));
+        }
         Assert.Equal(File.ReadAllText(config), File.ReadAllText(pending));
     }
 

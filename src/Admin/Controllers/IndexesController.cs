@@ -652,7 +652,7 @@ namespace Obrevik.DataServer.Admin.Controllers
         /// <returns>result of the response</returns>
         [Route("disable/{indexName}")]
         [HttpPut]
-        public IActionResult DisableIndex([FromRoute] string indexName)
+        public async Task<IActionResult> DisableIndex([FromRoute] string indexName)
         {
             try
             {
@@ -699,7 +699,7 @@ namespace Obrevik.DataServer.Admin.Controllers
                 ErrorModel error = new ErrorModel { StatusCode = 500, Errors = new Dictionary<string, string> { { "index", "Index " + indexName + " was not found in config" } } };
                 return ReturnError(error);
             }
-            _configSerializationService.SerializeConfig(_options.CurrentValue);
+            await _configSerializationService.SerializeConfig(_options.CurrentValue);
             _logger.LogDebug($"Index {indexName} is disabled");
             return new OkResult();
         }
@@ -799,14 +799,14 @@ namespace Obrevik.DataServer.Admin.Controllers
             // also becomes the base for what is stored in the config.
             Dictionary<string, Core.Options.MappingObject> mapping =
                 new Dictionary<string, Core.Options.MappingObject>();
+            foreach (var item in mappingModel)
+            {
+                mapping.Add(item.Key, new Core.Options.MappingObject { Type = item.Value.Type });
+            }
             // For an unknown index the runtime side is skipped, but the config loop below still
             // runs and saves.
             if (index != null)
             {
-                foreach (var item in mappingModel)
-                {
-                    mapping.Add(item.Key, new Core.Options.MappingObject { Type = item.Value.Type });
-                }
                 index.Mapping = mapping;
             }
 

@@ -1,5 +1,5 @@
 #nullable enable
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Options;
 using Obrevik.DataServer.Models;
@@ -29,7 +29,7 @@ namespace Obrevik.DataServer.Admin.Controllers
         [HttpGet]
         public IActionResult GetPool()
         {
-            Queue<SessionRequestModel> pool = _sessionRequstPool.SessionPool;
+            ConcurrentQueue<SessionRequestModel> pool = _sessionRequstPool.SessionPool;
             return new JsonResult(pool);
         }
     }

@@ -56,7 +56,7 @@ namespace Obrevik.DataServer.Admin.Controllers
 
         [Route("update")]
         [HttpPut]
-        public IActionResult UpdateGeneralSettings(GeneralSettingsModel generalSettings)
+        public async System.Threading.Tasks.Task<IActionResult> UpdateGeneralSettings(GeneralSettingsModel generalSettings)
         {
             ErrorModel error = ValidateSetting(generalSettings);
             if (error != null) {
@@ -217,7 +217,7 @@ namespace Obrevik.DataServer.Admin.Controllers
                 this._options.ReportSharingOptions.AutoDeletingEnabled = generalSettings.AutoDeletingEnabled;
             }
             
-            this._configSerializationService.SerializeTempConfig(this._options);
+            await this._configSerializationService.SerializeTempConfig(this._options);
 
             return new OkResult();
         }
@@ -275,7 +275,7 @@ namespace Obrevik.DataServer.Admin.Controllers
             GC.Collect();
 
             UsedMemoryModel model = new UsedMemoryModel();
-            Process proc = Process.GetCurrentProcess();
+            using Process proc = Process.GetCurrentProcess();
             proc.Refresh();
             model.MemoryTotal = proc.WorkingSet64;
             return new JsonResult(model);
@@ -300,7 +300,7 @@ namespace Obrevik.DataServer.Admin.Controllers
                 StatusCode = StatusCodes.Status400BadRequest
             };
             try {
-                using (FileStream openStream = System.IO.File.Open(importConfigModel.Path, FileMode.Open)) {
+                using (FileStream openStream = System.IO.File.Open(importConfigModel.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) {
                     System.Text.Json.JsonElement root = await System.Text.Json.JsonSerializer.DeserializeAsync<System.Text.Json.JsonElement>(openStream);
 
                     if (root.ValueKind != System.Text.Json.JsonValueKind.Object) {
