@@ -77,8 +77,17 @@ namespace Obrevik.DataServer.HostedServices
                 // A null options object makes this comparison false, so nothing is deleted.
                 if (minutes > _options.ReportSharingOptions?.ReportExpirationTime)
                 {
-                    _logger.LogInformation($"Report {file.Name} expired(created {minutes} minutes ago) and was deleted");
-                    file.Delete();
+                    // A file that is open or locked stays until a later pass, which keeps the
+                    // check running.
+                    try
+                    {
+                        file.Delete();
+                        _logger.LogInformation($"Report {file.Name} expired(created {minutes} minutes ago) and was deleted");
+                    }
+                    catch (IOException ex)
+                    {
+                        _logger.LogError($"Expired report {file.Name} was not deleted. Details: {ex.Message}");
+                    }
                 }
             }
             // The wait ignores the stop token, so shutdown can lag by up to a minute.
