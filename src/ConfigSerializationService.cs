@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Microsoft.Extensions.Configuration;
 using Obrevik.DataServer.Options;
 
 namespace Obrevik.DataServer
@@ -11,11 +12,11 @@ namespace Obrevik.DataServer
         private bool _configTempCreated;
         private readonly JsonSerializerOptions _jsonSerializerOptions;
 
-        public ConfigSerializationService(PathManager pathManager)
+        public ConfigSerializationService(PathManager pathManager, IConfiguration configuration)
         {
-            // The main config sits in the root directory, which depends on run mode, while the
-            // temp copy always lives under ProgramDataPath.
-            _configPath = Path.Combine(pathManager.GetRootDirectoryPath(), "obrevik-config.json");
+            // The main config is the settings file (-s) in the root directory, which depends on
+            // run mode, while the temp copy always lives under ProgramDataPath.
+            _configPath = Path.Combine(pathManager.GetRootDirectoryPath(), configuration["settings"]);
             _configTempPath = Path.Combine(pathManager.ProgramDataPath, "obrevik-config.temp.json");
             _jsonSerializerOptions = new JsonSerializerOptions
             {

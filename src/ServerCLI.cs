@@ -78,6 +78,7 @@ namespace Obrevik.DataServer
                      {
                          args.Add("-s");
                          args.Add(settings.Value());
+                         _defaultConfigFilename = settings.Value();
                      }
                      if (port.HasValue())
                      {
@@ -340,7 +341,7 @@ namespace Obrevik.DataServer
                             }
                         }
                     };
-                    ConfigSerializationService serializer = new(_pathManager);
+                    ConfigSerializationService serializer = new(_pathManager, config);
                     serializer.SerializeConfig(options).Wait();
                 }                
             }            
@@ -354,19 +355,21 @@ namespace Obrevik.DataServer
                 .AddObrevikConfig(_defaultConfigFilename);
             config = configBuilder.Build();
 
-            // A LoggerMinLevel other than "Info" replaces the main rule. The value must be Warn,
-            // Error or Fatal, or the dictionary lookup throws. The new rule writes straight to the
-            // file target, without the buffering wrapper.
+            // A LoggerMinLevel other than "Info" replaces the main rule in its place, also Final.
+            // The value must be Warn, Error or Fatal, or the dictionary lookup throws. The new rule
+            // writes straight to the file target, without the buffering wrapper.
             if (config.GetSection("LoggerMinLevel").Exists() && config.GetSection("LoggerMinLevel").Value != "Info")
             {
+                int ruleIndex = loggingConfiguration.LoggingRules.IndexOf(logRuleLogs);
                 loggingConfiguration.LoggingRules.Remove(logRuleLogs);
 
                 LoggingRule customLogRuleLogs = new LoggingRule("logPivotLogs");
                 customLogRuleLogs.Targets.Add(logErrfile);
                 customLogRuleLogs.Targets.Add(logconsole);
+                customLogRuleLogs.Final = true;
                 customLogRuleLogs.EnableLoggingForLevels(_logLevels[config.GetSection("LoggerMinLevel").Value], LogLevel.Fatal);
                 customLogRuleLogs.LoggerNamePattern = "Obrevik.DataServer.*";
-                loggingConfiguration.LoggingRules.Add(customLogRuleLogs);
+                loggingConfiguration.LoggingRules.Insert(ruleIndex, customLogRuleLogs);
 
                 LogManager.Configuration = loggingConfiguration;
             }

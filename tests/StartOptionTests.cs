@@ -59,20 +59,27 @@ public class StartOptionTests
         Assert.Contains("URL: https://", await server.Http.GetStringAsync("/"));
     }
 
-    [Fact]
-    public async Task PendingConfig_ReplacesTheConfigAtTheNextStart()
+    [Theory]
+    [InlineData(null)]
+    [InlineData("custom.json")]
+    public async Task PendingConfig_ReplacesTheConfigAtTheNextStart(string settings)
     {
-        using var server = new ServerProcess(new { DataSources = Array.Empty<object>() });
+        using var server = new ServerProcess();
+        string configPath = Path.Combine(server.AppDir, settings ?? "obrevik-config.json");
+        File.WriteAllText(configPath, "{\"DataSources\":[]}");
         string data = server.WriteFile("pending.json", """[{"Item":"a","Qty":1}]""");
         string pending = JsonSerializer.Serialize(new { DataSources = new[] { new { Type = "json", Indexes = new { pending = new { Path = data } } } } });
         Directory.CreateDirectory(server.ProgramData);
         File.WriteAllText(Path.Combine(server.ProgramData, "obrevik-config.temp.json"), pending);
-        server.Start();
+        server.Start(settings == null ? [] : ["-s", settings]);
 
         Assert.Contains("Qty", await Fields(server, "pending"));
-        Assert.Equal(pending, File.ReadAllText(server.ConfigPath));
+        Assert.Equal(pending, File.ReadAllText(configPath));
         Assert.False(File.Exists(Path.Combine(server.ProgramData, "obrevik-config.temp.json")));
         Assert.Equal("{\"DataSources\":[]}", File.ReadAllText(Directory.GetFiles(Path.Combine(server.ProgramData, "configs")).Single()));
+        // Admin changes are saved to the same settings file.
+        Assert.Equal(HttpStatusCode.OK, (await server.Http.PutAsync("/admin/indexes/disable/pending", null)).StatusCode);
+        Assert.Contains("disabled", File.ReadAllText(configPath));
     }
 
     [Fact]
