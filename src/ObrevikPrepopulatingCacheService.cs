@@ -30,7 +30,7 @@ namespace Obrevik.DataServer
 
         public async Task Prepopulate()
         {
-            _logger.LogInformation($"Prepopulation service start working");
+            _logger?.LogInformation($"Prepopulation service start working");
             try
             {
                 foreach (var index in _options.CurrentValue.Indexes)
@@ -55,8 +55,8 @@ namespace Obrevik.DataServer
             }
             catch (Exception e)
             {
-                _logger.LogError($"{e.Message}");
-                _logger.LogWarning(e.StackTrace);
+                _logger?.LogError($"{e.Message}");
+                _logger?.LogWarning(e.StackTrace);
             }
         }
 

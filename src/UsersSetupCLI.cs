@@ -211,9 +211,9 @@ namespace Obrevik.DataServer
         {
             Console.Write($"Confirm deleting(yes/no): ");
             // Answers are matched case-sensitively after Unicode normalization, so "Yes" does not
-            // count as confirmation.
-            var command = Console.ReadLine().Normalize();
-            if (command == "no" || command == "n")
+            // count as confirmation. The end of input counts as no.
+            var command = Console.ReadLine()?.Normalize();
+            if (command == null || command == "no" || command == "n")
             {
                 return false;
             }

@@ -28,7 +28,7 @@ namespace Obrevik.DataServer.ConfigurationProviders
                         argument.Substring(0, index),
                         argument.Substring(index + 1)
                     };
-                    _configParams.Add(parameterPair[0], parameterPair[1]);
+                    _configParams[parameterPair[0]] = parameterPair[1];
                 }
             }
 

@@ -26,11 +26,11 @@ namespace Obrevik.DataServer.Middlewares
         {
             try
             {
-                // Once the response has started, setting status and content type in the handler
-                // throws.
+                // Once the response has started, status and content type can no longer be set, so
+                // such an exception is left to the server.
                 await _next(context);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!context.Response.HasStarted)
             {
                 await HandleExceptionAsync(context, ex);
             }
@@ -62,9 +62,8 @@ namespace Obrevik.DataServer.Middlewares
             }
             else
             {
-                // Unknown errors send this fixed text so internal details stay hidden; it is not
-                // quoted, so it is not valid JSON despite the content type.
-                result = "Internal server error";
+                // Unknown errors send this fixed text so internal details stay hidden.
+                result = JsonSerializer.Serialize("Internal server error");
             }
 
             context.Response.ContentType = "application/json";
