@@ -245,8 +245,8 @@ namespace Obrevik.DataServer
                 ArchiveAboveSize = 2 * 1024 * 1024
             };
 
-            var asyncTargetWrapper = new BufferingTargetWrapper();
-            asyncTargetWrapper.WrappedTarget = logErrfile;
+            var bufferingTargetWrapper = new BufferingTargetWrapper();
+            bufferingTargetWrapper.WrappedTarget = logErrfile;
 
             var logAdminfile = new NLog.Targets.FileTarget("logAdminfile")
             {
@@ -261,7 +261,7 @@ namespace Obrevik.DataServer
             // startup, so it holds only the latest run.
             LoggingRule LogFatalRule = new LoggingRule("appDataFatal");
             var fileTarget = new NLog.Targets.FileTarget("logfileFatal");
-            fileTarget.FileName = Path.Combine(new string[] { Path.Combine(_pathManager.ProgramDataPath, @"logs/fmlogfatal.log") });
+            fileTarget.FileName = Path.Combine(_pathManager.ProgramDataPath, @"logs/fmlogfatal.log");
             fileTarget.DeleteOldFileOnStartup = true;
             LogFatalRule.Targets.Add(fileTarget);
 
@@ -279,7 +279,7 @@ namespace Obrevik.DataServer
             logStartRuleLogs.Targets.Add(logconsole);
 
             LoggingRule logRuleLogs = new LoggingRule("logPivotLogs");
-            logRuleLogs.Targets.Add(asyncTargetWrapper);
+            logRuleLogs.Targets.Add(bufferingTargetWrapper);
             logRuleLogs.Targets.Add(logconsole);
             logRuleLogs.Final = true;
             logRuleLogs.EnableLoggingForLevels(LogLevel.Info, LogLevel.Fatal);
@@ -291,7 +291,7 @@ namespace Obrevik.DataServer
             logApiErrorsLogs.EnableLoggingForLevels(LogLevel.Error, LogLevel.Fatal);
             logApiErrorsLogs.LoggerNamePattern = "*";
             logApiErrorsLogs.Targets.Add(logconsole);
-            logApiErrorsLogs.Targets.Add(asyncTargetWrapper);
+            logApiErrorsLogs.Targets.Add(bufferingTargetWrapper);
             // The recent log lines that the admin API shows are collected before the final rules.
             loggingConfiguration.LoggingRules.Add(new LoggingRule("Obrevik.DataServer.*", LogLevel.Info, Obrevik.DataServer.Utils.RecentLogManager.Target));
             loggingConfiguration.LoggingRules.Add(logStartRuleLogs);
@@ -428,9 +428,8 @@ namespace Obrevik.DataServer
 
                                                 if (config.GetSection("HTTPS:Certificate:KeyPath").Exists())
                                                 {
-                                                    // This variable holds the PEM key text, not a path.
-                                                    string privateKeyPath = File.ReadAllText(config.GetSection("HTTPS:Certificate:KeyPath").Get<string>());
-                                                    httpsOptions.ServerCertificate = X509Certificate2.CreateFromPem(certificateText, privateKeyPath);
+                                                    string privateKeyText = File.ReadAllText(config.GetSection("HTTPS:Certificate:KeyPath").Get<string>());
+                                                    httpsOptions.ServerCertificate = X509Certificate2.CreateFromPem(certificateText, privateKeyText);
                                                 }
                                                 else
                                                 {

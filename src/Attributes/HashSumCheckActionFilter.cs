@@ -10,7 +10,7 @@ namespace Obrevik.DataServer.Attributes
     public class HashSumCheckActionFilter : ActionFilterAttribute
     {
         string HASH_SUM_FILE_PATH = Path.Combine(
-            Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName) + "/admin/hashsum"
+            Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName), "admin/hashsum"
         );
 
         private readonly ILogger _logger;
