@@ -72,7 +72,7 @@ namespace Obrevik.DataServer
             try
             {
                 DateTime beforeLoad = DateTime.Now;
-                var data = await storage.GetOrAddAsync(indexName);
+                await storage.GetOrAddAsync(indexName);
                 var span = DateTime.Now - beforeLoad;
                 logger.LogInformation($"Index {indexName} was loaded in {span.TotalSeconds} seconds");
             }

@@ -24,11 +24,7 @@ namespace Obrevik.DataServer.ConfigurationProviders
             foreach (var argument in Environment.GetCommandLineArgs()) {
                 if (argument.Contains('=')) {
                     int index = argument.IndexOf('=');
-                    var parameterPair = new[] {
-                        argument.Substring(0, index),
-                        argument.Substring(index + 1)
-                    };
-                    _configParams[parameterPair[0]] = parameterPair[1];
+                    _configParams[argument.Substring(0, index)] = argument.Substring(index + 1);
                 }
             }
 
@@ -51,12 +47,10 @@ namespace Obrevik.DataServer.ConfigurationProviders
         }
 
         private void FillData(string prefix, KeyValuePair<string, object> pair) {
-            if (pair.Value is JsonProperty) {
-                var property = (JsonProperty) pair.Value;
-                FillData(prefix, new KeyValuePair<string, object>(property.Name, property.Value));
-            } else if (pair.Value is JsonElement) {
-                var json_el = (JsonElement) pair.Value;
-                string key = String.IsNullOrEmpty(prefix) ? pair.Key.ToString() : prefix + ":" + pair.Key;
+            if (pair.Value is JsonProperty jsonProperty) {
+                FillData(prefix, new KeyValuePair<string, object>(jsonProperty.Name, jsonProperty.Value));
+            } else if (pair.Value is JsonElement json_el) {
+                string key = String.IsNullOrEmpty(prefix) ? pair.Key : prefix + ":" + pair.Key;
                 switch (json_el.ValueKind) {
                     case JsonValueKind.Number:
                     case JsonValueKind.True:

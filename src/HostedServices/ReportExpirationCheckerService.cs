@@ -68,8 +68,8 @@ namespace Obrevik.DataServer.HostedServices
                 // The folder is made here so GetFiles does not throw.
                 directory.Create();
             }
-            var mastersFile = directory.GetFiles();
-            foreach (FileInfo file in mastersFile)
+            var reportFiles = directory.GetFiles();
+            foreach (FileInfo file in reportFiles)
             {
                 // Age comes from local creation time; for example a file made 90 minutes ago with
                 // a 60-minute expiry is deleted.
